@@ -194,7 +194,8 @@ namespace SPICommon.Utils
                 uint readCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Read) << 24;
                 File.Delete(filePath);
                 domainFs = new FileInfo(filePath).OpenWrite();
-                domainFs.SetAccessControl(new FileSecurity());
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT)
+                    domainFs.SetAccessControl(new FileSecurity());
                 domainSw = new BinaryWriter(domainFs);
 
                 uint cmdWithAddress;
