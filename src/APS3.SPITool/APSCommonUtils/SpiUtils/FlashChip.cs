@@ -1,0 +1,9 @@
+namespace APSCommonUtils.SpiUtils
+{
+    public enum FlashChip
+    {
+        NONE,
+        FLASH_0,
+        FLASH_1
+    }
+}
