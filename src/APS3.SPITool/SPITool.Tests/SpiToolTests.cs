@@ -2,6 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
 using APSCommonUtils.Interfaces;
@@ -68,6 +71,27 @@ namespace SPITool.Tests
         }
 
         [Fact]
+        public void BurnVerifyAndOptimizationBurn_OfAShortImage_LeaveEmptyBytesAfterIt()
+        {
+            var image = Path.Combine(Path.GetTempPath(), "spitool-test-short.bin");
+            File.WriteAllBytes(image, File.ReadAllBytes(WriteImage(5)).Take(5000).ToArray());
+            var expected = File.ReadAllBytes(image).Concat(Enumerable.Repeat(byte.MaxValue, CHIP_SIZE - 5000)).ToArray();
+            var dump = Path.Combine(Path.GetTempPath(), "spitool-test-short-dump.bin");
+            Open(FlashChip.FLASH_1);
+            _client.Erase_D(FlashChip.FLASH_1);
+
+            _client.Burn_D(FlashChip.FLASH_1, image);
+            _client.Dump_D(FlashChip.FLASH_1, dump);
+            Assert.Equal(expected, File.ReadAllBytes(dump));
+            Assert.True(_client.Verify_D(FlashChip.FLASH_1, image));
+
+            _client.Erase_D(FlashChip.FLASH_1);
+            _client.OptimizationBurn_D(FlashChip.FLASH_1, image);
+            _client.Dump_D(FlashChip.FLASH_1, dump);
+            Assert.Equal(expected, File.ReadAllBytes(dump));
+        }
+
+        [Fact]
         public void Erase_LeavesTheChipBlank()
         {
             Open(FlashChip.FLASH_1);
@@ -122,6 +146,17 @@ namespace SPITool.Tests
             Open(FlashChip.FLASH_0, serialNumber: "APS3000B");
 
             Assert.Equal(new byte[] { 0xEF, 0x30, 0x10 }, _client.WriteReadBytes_D(new byte[] { 0x9F }, 3));
+        }
+
+        [Fact]
+        public void Service_RefusesConnectionsFromOtherHosts()
+        {
+            Open(FlashChip.FLASH_0);
+            foreach (var address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
+                .Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
+            {
+                Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(address, 8733));
+            }
         }
 
         [Fact]

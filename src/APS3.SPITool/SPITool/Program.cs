@@ -10,13 +10,15 @@ namespace SPITool
     public class Program : IAPSServiceDuplexCallback
     {
         public const string SERVICE_ADDRESS = "net.tcp://localhost:8733/APSService";
+        private const string LISTEN_ADDRESS = "net.tcp://127.0.0.1:8733/APSService";
         private const string OK = "OK";
 
         public static IAPSServiceDuplex OpenService(IAPSServiceDuplexCallback progressCallback)
         {
             var binding = new NetTcpBinding(SecurityMode.None);
+            binding.HostNameComparisonMode = HostNameComparisonMode.Exact;
             var host = new ServiceHost(typeof(APSService));
-            host.AddServiceEndpoint(typeof(IAPSServiceDuplex), binding, SERVICE_ADDRESS);
+            host.AddServiceEndpoint(typeof(IAPSServiceDuplex), binding, SERVICE_ADDRESS, new Uri(LISTEN_ADDRESS));
             host.Open();
             var factory = new DuplexChannelFactory<IAPSServiceDuplex>(new InstanceContext(progressCallback), binding, SERVICE_ADDRESS);
             return factory.CreateChannel();

@@ -116,7 +116,7 @@ namespace SPICommon.Utils
                     {
                         throw new Exception("Don't read correctly");
                     }
-                    fs.Read(fileBytes, 0, _flashType.BlockSize);
+                    FillEmptyAfter(fileBytes, fs.Read(fileBytes, 0, _flashType.BlockSize));
                     if (!CompareByteArrayes(readBytes, fileBytes))
                     {
                         return false;
@@ -161,7 +161,7 @@ namespace SPICommon.Utils
                     cmdWithAddress = writeCmd + address;
                     addressBytes = BitConverter.GetBytes(cmdWithAddress);
                     addressBytes = addressBytes.Reverse().ToArray();
-                    fs.Read(readBytes, 0, _flashType.PageSize);
+                    FillEmptyAfter(readBytes, fs.Read(readBytes, 0, _flashType.PageSize));
                     countToWrite = SpiChannel.Write(_channelHandle, addressBytes, (uint)addressBytes.Length, readBytes, (uint)readBytes.Length);
                     if (countToWrite != _flashType.PageSize + addressBytes.Length)
                     {
@@ -264,7 +264,7 @@ namespace SPICommon.Utils
                     {
                         throw new Exception("Don't read correctly");
                     }
-                    fs.Read(fileBytes, 0, _flashType.BlockSize);
+                    FillEmptyAfter(fileBytes, fs.Read(fileBytes, 0, _flashType.BlockSize));
                     if (!CompareByteArrayes(readBytes, fileBytes))
                     {
                         for (uint i = 0; i < _flashType.BlockSize; i += (uint)_flashType.PageSize)
@@ -451,6 +451,14 @@ namespace SPICommon.Utils
             return true;
         }
 
+        private static void FillEmptyAfter(byte[] bytes, int count)
+        {
+            for (var i = count; i < bytes.Length; i++)
+            {
+                bytes[i] = byte.MaxValue;
+            }
+        }
+
         private void ChangeChipSelect(FlashChip chipSelect)
         {
             if (chipSelect != _channelConfig.ChipSelect)
@@ -557,13 +565,13 @@ namespace SPICommon.Utils
                 transmitBytes[0] = ReadStatusCmd;
                 MpsseSpiWrapper.Write(handlleAddress, transmitBytes, 1, true);
                 MpsseSpiWrapper.Read(handlleAddress, readBytes, (uint)readBytes.Length, true);
+                i++;
                 if ((readBytes[1] & BUSY_MASK) == READY_STATUS)
                 {
                     return;
                 }
                 if ((readBytes[1] & BUSY_MASK) != BUSY_STATUS)
                 {
-                    i++;
                     System.Threading.Thread.Sleep(READ_SLEEP_TIME);
                 }
             }
