@@ -74,8 +74,9 @@ namespace SPITool.Tests
         public void BurnVerifyAndOptimizationBurn_OfAShortImage_LeaveEmptyBytesAfterIt()
         {
             var image = Path.Combine(Path.GetTempPath(), "spitool-test-short.bin");
-            File.WriteAllBytes(image, File.ReadAllBytes(WriteImage(5)).Take(5000).ToArray());
-            var expected = File.ReadAllBytes(image).Concat(Enumerable.Repeat(byte.MaxValue, CHIP_SIZE - 5000)).ToArray();
+            var imageBytes = File.ReadAllBytes(WriteImage(5)).Take(5000).ToArray();
+            File.WriteAllBytes(image, imageBytes);
+            var expected = imageBytes.Concat(Enumerable.Repeat(byte.MaxValue, CHIP_SIZE - 5000)).ToArray();
             var dump = Path.Combine(Path.GetTempPath(), "spitool-test-short-dump.bin");
             Open(FlashChip.FLASH_1);
             _client.Erase_D(FlashChip.FLASH_1);
@@ -155,7 +156,7 @@ namespace SPITool.Tests
             foreach (var address in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses)
                 .Select(a => a.Address).Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
             {
-                Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(address, 8733));
+                Assert.ThrowsAny<SocketException>(() => new TcpClient().Connect(address, new Uri(Program.SERVICE_ADDRESS).Port));
             }
         }
 
