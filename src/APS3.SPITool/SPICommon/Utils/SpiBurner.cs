@@ -58,7 +58,7 @@ namespace SPICommon.Utils
             double blockInParcentage = ((double)_flashType.BlockSize / _flashType.ChipSize) * 100;
             double currentProgress = 0;
 
-            uint readCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Read) << 24;
+            uint readCmd = (uint)_flashType.CommandsTable.Read << 24;
 
             var blankEmptyBytes = Convert.ToBase64String(Enumerable.Repeat(byte.MaxValue, _flashType.BlockSize).ToArray());
             var blankFwBytes = Convert.ToBase64String(Enumerable.Repeat((byte)0, _flashType.BlockSize).ToArray());
@@ -97,7 +97,7 @@ namespace SPICommon.Utils
             ChangeChipSelect(chipSelect);
             try
             {
-                uint readCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Read) << 24;
+                uint readCmd = (uint)_flashType.CommandsTable.Read << 24;
                 var file = new FileInfo(filePath);
                 fs = new BinaryReader(file.OpenRead());
                 byte[] fileBytes = new byte[_flashType.BlockSize];
@@ -153,7 +153,7 @@ namespace SPICommon.Utils
                 double blockInParcentage = ((double)_flashType.PageSize / _flashType.ChipSize) * 100;
                 double currentProgress = 0;
 
-                uint writeCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Write) << 24;
+                uint writeCmd = (uint)_flashType.CommandsTable.Write << 24;
                 for (uint address = 0; address < _flashType.ChipSize; address += (uint)_flashType.PageSize)
                 {
                     AddPercentage((int)currentProgress);
@@ -191,7 +191,7 @@ namespace SPICommon.Utils
             ChangeChipSelect(chipSelect);
             try
             {
-                uint readCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Read) << 24;
+                uint readCmd = (uint)_flashType.CommandsTable.Read << 24;
                 File.Delete(filePath);
                 domainFs = new FileInfo(filePath).OpenWrite();
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
@@ -243,10 +243,10 @@ namespace SPICommon.Utils
             ChangeChipSelect(chipSelect);
             try
             {
-                uint readCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Read) << 24;
+                uint readCmd = (uint)_flashType.CommandsTable.Read << 24;
                 double blockInParcentage = ((double)_flashType.BlockSize / _flashType.ChipSize) * 100;
                 double currentProgress = 0;
-                uint writeCmd = (uint)Convert.ToUInt16(_flashType.CommandsTable.Write) << 24;
+                uint writeCmd = (uint)_flashType.CommandsTable.Write << 24;
                 var file = new FileInfo(filePath);
                 fs = new BinaryReader(file.OpenRead());
                 byte[] fileBytes = new byte[_flashType.BlockSize];
