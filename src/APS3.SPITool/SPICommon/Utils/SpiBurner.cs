@@ -493,8 +493,7 @@ namespace SPICommon.Utils
 
         public static uint OpenChannel(uint index)
         {
-            var handleAddress = MpsseSpiWrapper.OpenChannel(index);
-            return handleAddress;
+            return MpsseSpiWrapper.OpenChannel(index);
         }
 
         public static void Init(uint handlleAddress, ref ChannelConfig channelConfig, byte writeEnableCmd = 0x06, byte readStatusCmd = 0x05)
@@ -515,8 +514,7 @@ namespace SPICommon.Utils
             {
                 WriteEnable(handlleAddress);
             }
-            var transmitedCount = MpsseSpiWrapper.Write(handlleAddress, bytesToWrite, count, false);
-            return transmitedCount;
+            return MpsseSpiWrapper.Write(handlleAddress, bytesToWrite, count, false);
         }
 
         public static uint Write(uint handlleAddress, byte[] firstBytesToWrite, uint firstCount, byte[] secondBytesToWrite,
@@ -526,9 +524,8 @@ namespace SPICommon.Utils
             {
                 WriteEnable(handlleAddress);
             }
-            var transmitedCount = MpsseSpiWrapper.WriteAfterWrite(handlleAddress, firstBytesToWrite, firstCount,
+            return MpsseSpiWrapper.WriteAfterWrite(handlleAddress, firstBytesToWrite, firstCount,
                 secondBytesToWrite, secondCount);
-            return transmitedCount;
         }
 
         public static uint Read(uint handlleAddress, byte[] readBytes, uint count, bool checkEnable = true)
@@ -537,8 +534,7 @@ namespace SPICommon.Utils
             {
                 WriteEnable(handlleAddress);
             }
-            var transmitedCount = MpsseSpiWrapper.Read(handlleAddress, readBytes, count, false);
-            return transmitedCount;
+            return MpsseSpiWrapper.Read(handlleAddress, readBytes, count, false);
         }
 
         public static uint WriteRead(uint handlleAddress, byte[] bytesToWrite, uint countToWrite, byte[] readBytes, uint countToRead, bool checkEnable = true)
