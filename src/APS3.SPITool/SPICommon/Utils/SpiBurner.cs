@@ -186,17 +186,17 @@ namespace SPICommon.Utils
             {
                 throw new Exception("Flash type not initialize according the platform version");
             }
-            FileStream domainFs = null;
-            BinaryWriter domainSw = null;
+            FileStream dumpFs = null;
+            BinaryWriter dumpSw = null;
             ChangeChipSelect(chipSelect);
             try
             {
                 uint readCmd = (uint)_flashType.CommandsTable.Read << 24;
                 File.Delete(filePath);
-                domainFs = new FileInfo(filePath).OpenWrite();
+                dumpFs = new FileInfo(filePath).OpenWrite();
                 if (Environment.OSVersion.Platform == PlatformID.Win32NT)
-                    domainFs.SetAccessControl(new FileSecurity());
-                domainSw = new BinaryWriter(domainFs);
+                    dumpFs.SetAccessControl(new FileSecurity());
+                dumpSw = new BinaryWriter(dumpFs);
 
                 uint cmdWithAddress;
                 byte[] readBytes = new byte[_flashType.BlockSize];
@@ -215,19 +215,19 @@ namespace SPICommon.Utils
                     {
                         throw new Exception("Don't read correctly");
                     }
-                    domainSw.Write(readBytes);
+                    dumpSw.Write(readBytes);
                 }
             }
             finally
             {
                 AddPercentage(100);
-                if (domainSw != null)
+                if (dumpSw != null)
                 {
-                    domainSw.Close();
+                    dumpSw.Close();
                 }
-                if (domainFs != null)
+                if (dumpFs != null)
                 {
-                    domainFs.Close();
+                    dumpFs.Close();
                 }
             }
 
